@@ -75,10 +75,10 @@ namespace Tabotron.gui
             waitingToStart = true;
             // A delay longer than the lead-in would put the MP3 start before song time begins.
             // Song time is moved to that start point instead. Note the sign: a delay of 6000 gives
-            // m_mp3Begin -6000, and elapsedSongMillis becomes +6000.
+            // m_mp3Begin -6000, and elapsedSongMillis becomes -6000 too.
             if (m_mp3Begin < LEAD_IN_MILLIS)
             {
-                elapsedSongMillis = -1 * m_mp3Begin;
+                elapsedSongMillis = m_mp3Begin;
             }
             this.Window.Disposed += new EventHandler(Window_Disposed);
         }

@@ -1,0 +1,6 @@
+namespace Tabotron.Composition
+{
+    public abstract class AbstractNote
+    {
+    }
+}

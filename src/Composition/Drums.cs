@@ -1,0 +1,9 @@
+namespace Tabotron.Composition
+{
+    /// <summary>
+    /// A percussion track.
+    /// </summary>
+    public class Drums : AbstractInstrument
+    {
+    }
+}
