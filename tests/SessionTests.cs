@@ -60,6 +60,7 @@ namespace Tabotron.Tests
 
             Settings.Default.PtbDirectory = folder + "missing" + Path.DirectorySeparatorChar;
             Assert.Empty(((ListBox)new ChooseSong().Controls["lstFiles"]).Items);
+            Settings.Default.Reload();
         }
 
         [Fact]
