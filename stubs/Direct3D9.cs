@@ -50,6 +50,7 @@ namespace SlimDX.Direct3D9
         private Surface m_renderTarget;
         private Matrix[] m_transforms = { Matrix.Translation(0, 0, 0), Matrix.Translation(0, 0, 0), Matrix.Translation(0, 0, 0) };
         private Texture m_texture;
+        private DateTime m_lastPresent = DateTime.MinValue;
 
         public Material Material { get; set; }
 
@@ -108,10 +109,17 @@ namespace SlimDX.Direct3D9
         }
 
         /// <summary>
-        /// Copies the back buffer into the window; a minimized window loses the device.
+        /// Copies the back buffer into the window at most once a vertical retrace (60 a second);
+        /// a minimized window loses the device.
         /// </summary>
         public Result Present()
         {
+            TimeSpan wait = m_lastPresent.AddSeconds(1 / 60.0) - DateTime.Now;
+            if (wait > TimeSpan.Zero)
+            {
+                System.Threading.Thread.Sleep(wait);
+            }
+            m_lastPresent = DateTime.Now;
             Form form = m_window as Form;
             if (form != null && form.WindowState == FormWindowState.Minimized)
             {

@@ -76,6 +76,7 @@ namespace Tabotron.Tests
         [Fact]
         public void aPowerTabSongListsItsGuitarsThenItsBassGuitars()
         {
+            // the bass score's guitar comes with the class tag that the guitar score defined
             assertInstrumentsListed("ptb/guitars.ptb", "First Player", "Second Player", "Untitled");
             Assert.Equal(new int[] { 6, 7, 4 }, read("ptb/guitars.ptb").Instruments.Cast<FrettedInstrument>().Select(i => i.Strings));
         }

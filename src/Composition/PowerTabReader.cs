@@ -59,14 +59,16 @@ namespace Tabotron.Composition
                 Song song = new Song();
                 Score guitarScore = readScore(song);
                 Score bassScore = readScore(song);
-                // the guitar score's marker wins where both scores have one
+                // the scores share the tempo of the measure with the same number; the guitar
+                // score's marker wins where both have one
+                SortedDictionary<int, double> tempos = bassScore.Tempos;
                 foreach (KeyValuePair<int, double> tempo in guitarScore.Tempos)
                 {
-                    bassScore.Tempos[tempo.Key] = tempo.Value;
+                    tempos[tempo.Key] = tempo.Value;
                 }
                 foreach (Score score in new Score[] { guitarScore, bassScore })
                 {
-                    foreach (KeyValuePair<int, double> tempo in bassScore.Tempos)
+                    foreach (KeyValuePair<int, double> tempo in tempos)
                     {
                         if (tempo.Key < score.MeasureStarts.Count)
                         {
