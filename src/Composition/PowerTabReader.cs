@@ -46,7 +46,7 @@ namespace Tabotron.Composition
         {
             using (m_in = new BinaryReader(File.OpenRead(fileName)))
             {
-                if (m_in.BaseStream.Length < 6 || m_in.ReadUInt32() != 0x62617470)
+                if (m_in.ReadUInt32() != 0x62617470)
                 {
                     throw new Exception(fileName + " is not a PowerTab file");
                 }
