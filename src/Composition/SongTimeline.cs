@@ -15,7 +15,7 @@ namespace Tabotron.Composition
         private Song m_song;
         private SortedDictionary<double, double> m_tempos = new SortedDictionary<double, double>();
         private List<KeyValuePair<double, int>> m_beats = new List<KeyValuePair<double, int>>();
-        private List<KeyValuePair<double, KeyValuePair<AbstractInstrument, AbstractNote>>> m_notes = new List<KeyValuePair<double, KeyValuePair<AbstractInstrument, AbstractNote>>>();
+        private List<Tuple<double, AbstractInstrument, AbstractNote>> m_notes = new List<Tuple<double, AbstractInstrument, AbstractNote>>();
         private double m_endTick = 0;
 
         public SongTimeline(Song song, double startTempo)
@@ -47,7 +47,7 @@ namespace Tabotron.Composition
 
         public void addNote(AbstractInstrument instrument, double tick, AbstractNote note)
         {
-            m_notes.Add(new KeyValuePair<double, KeyValuePair<AbstractInstrument, AbstractNote>>(tick, new KeyValuePair<AbstractInstrument, AbstractNote>(instrument, note)));
+            m_notes.Add(Tuple.Create(tick, instrument, note));
         }
 
         /// <summary>
@@ -75,9 +75,9 @@ namespace Tabotron.Composition
             {
                 m_song.beatsAtMilliseconds[getMillis(beat.Key)] = beat.Value;
             }
-            foreach (KeyValuePair<double, KeyValuePair<AbstractInstrument, AbstractNote>> note in m_notes)
+            foreach (Tuple<double, AbstractInstrument, AbstractNote> note in m_notes)
             {
-                note.Value.Key.addNote(getMillis(note.Key), note.Value.Value);
+                note.Item2.addNote(getMillis(note.Item1), note.Item3);
             }
             m_song.m_songLengthMillis = Math.Max(m_song.m_songLengthMillis, getMillis(m_endTick));
         }
