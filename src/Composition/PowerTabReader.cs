@@ -151,7 +151,9 @@ namespace Tabotron.Composition
             {
                 readString();
                 skip(17);
-                readFont();
+                // the font: its face, then 15 bytes
+                readString();
+                skip(15);
             });
             readArray(delegate
             {
@@ -309,7 +311,7 @@ namespace Tabotron.Composition
                 {
                     if ((onStaff != 0 && guitarStaff[g] == guitarIn[1]) || (onSlashes != 0 && guitarStaff[g] == 0)) guitarStaff[g] = -1;
                 }
-                for (int g = 0; g < guitarStaff.Length && g < 8; g++)
+                for (int g = 0; g < guitarStaff.Length; g++)
                 {
                     if ((onStaff & (1 << g)) != 0) guitarStaff[g] = guitarIn[1];
                     else if ((onSlashes & (1 << g)) != 0) guitarStaff[g] = 0;
@@ -360,12 +362,6 @@ namespace Tabotron.Composition
             skip(2);
             readString();
             return timeSignature;
-        }
-
-        private void readFont()
-        {
-            readString();
-            skip(15);
         }
 
         /// <summary>
