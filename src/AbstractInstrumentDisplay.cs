@@ -103,8 +103,7 @@ namespace Tabotron.gui
         private void drawNotes(Device device, long elapsedSongMillis)
         {
             noteNow = false;
-            // m_hasMoreNotes is set true whenever the instrument has any note time at all, not
-            // only upcoming ones.
+            // m_hasMoreNotes is set true only by note times still ahead of now.
             m_hasMoreNotes = false;
 
             // it would be better to just grab the notes from the list that we are interested in, rather than iterate over each one.
@@ -119,7 +118,10 @@ namespace Tabotron.gui
                         drawNote(device, note, this.getZforMillis(noteTimeMillis - elapsedSongMillis));
                     }
                 }
-                m_hasMoreNotes = true;
+                if (noteTimeMillis > elapsedSongMillis)
+                {
+                    m_hasMoreNotes = true;
+                }
             }
 
         }
@@ -209,6 +211,7 @@ namespace Tabotron.gui
             // come from the "Tabotron.gui.Models." prefix.
             Stream file = Assembly.GetExecutingAssembly().GetManifestResourceStream("Tabotron.gui." + xFileName);
             Mesh mesh = Mesh.FromStream(device, file, MeshFlags.SystemMemory);
+            file.Close();
             meshMaterials = mesh.GetMaterials();
 
             Texture[] meshTextures = new Texture[meshMaterials.Length];
@@ -224,6 +227,7 @@ namespace Tabotron.gui
                 {
                     Stream imageFile = Assembly.GetExecutingAssembly().GetManifestResourceStream("Tabotron.gui.Models." + meshMaterials[i].TextureFileName);
                     meshTextures[i] = Texture.FromStream(device, imageFile);
+                    imageFile.Close();
                 }
             }
             // Add throws if the same mesh is registered twice.

@@ -29,8 +29,8 @@ namespace Tabotron.gui
             t.Join();
             // A trailing backslash is appended because bindFileList strips this text from full
             // paths and btnOK_Click concatenates it with the file name. Cancelling the dialog
-            // still appends and saves.
-            this.txtFolder.Text = folderBrowserDialog1.SelectedPath + @"\";
+            // saves the same folder again, as a path that already ends in one keeps just that one.
+            this.txtFolder.Text = folderBrowserDialog1.SelectedPath.TrimEnd('\\') + @"\";
             global::Tabotron.gui.Properties.Settings.Default.PtbDirectory = this.txtFolder.Text;
             global::Tabotron.gui.Properties.Settings.Default.Save();
             bindFileList();
@@ -89,6 +89,7 @@ namespace Tabotron.gui
             // The full path is rebuilt as folder text plus the listed name.
             SongSetup ss = new SongSetup(txtFolder.Text + lstFiles.SelectedItem);
             ss.ShowDialog(this);
+            ss.Dispose();
         }
 
         private void lstFiles_DoubleClick(object sender, EventArgs e)

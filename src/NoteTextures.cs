@@ -16,9 +16,9 @@ namespace Tabotron.gui
             // Building the textures changes the render target, so the original is saved and
             // restored afterward.
             Surface oldTarget = dev.GetRenderTarget(0);
-            // Indices 0 to 24 hold fret numbers, except the last slot, which shows "x".
-            this.fretTextures = new Texture[25];
-            this.fretBendTextures = new Texture[25];
+            // Indices 0 to 24 hold fret numbers, and the last slot, 25, shows "x".
+            this.fretTextures = new Texture[26];
+            this.fretBendTextures = new Texture[26];
             for (int i = 0; i < this.fretTextures.Length; i++)
             {
                 string fretText = "" + i;
@@ -71,6 +71,8 @@ namespace Tabotron.gui
             fretSurface.Dispose();
             textFont.Dispose();
             textFont2.Dispose();
+            gdiFont1.Dispose();
+            gdiFont2.Dispose();
 
             return fretTexture;
         }
@@ -105,11 +107,15 @@ namespace Tabotron.gui
         }
 
         /// <summary>
-        /// Only the black fret textures are released here; the bend textures are not.
+        /// Both the black fret textures and the bend textures are released here.
         /// </summary>
         public void  disposeAll()
         {
             foreach(Texture oneTexture in this.fretTextures)
+            {
+                oneTexture.Dispose();
+            }
+            foreach(Texture oneTexture in this.fretBendTextures)
             {
                 oneTexture.Dispose();
             }

@@ -44,6 +44,10 @@ namespace Tabotron.gui
         /// frame never advances by a huge amount.
         /// </summary>
         long lastUpdateTicks = 0;
+        /// <summary>
+        /// Song ticks not yet counted as a whole millisecond; Update carries them to the next frame.
+        /// </summary>
+        long songTicksRemainder = 0;
 
         protected Matrix projectionMatrix = Matrix.PerspectiveFovLH(AbstractInstrumentDisplay.ConvertDegreesToRadians(45), 1.0f, 1, 10000);
         long mp3Delay;
@@ -151,8 +155,8 @@ namespace Tabotron.gui
         }
 
         /// <summary>
-        /// The base is disposed first, and then the keyboard and the per-instrument meshes are
-        /// released.
+        /// The base is disposed first, and then the keyboard, the per-instrument meshes and the
+        /// shared note textures are released.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -162,6 +166,7 @@ namespace Tabotron.gui
             {
                 afb.Dispose();
             }
+            fretTextures.disposeAll();
         }
 
         /// <summary>
@@ -308,10 +313,12 @@ namespace Tabotron.gui
             errorText = null;
             // When seeking ends, the audio is moved to the new song time. If the seek went past
             // the end, the session ends. If the seek went back before the MP3 start, playback is
-            // rearmed so it starts when song time reaches that point again.
+            // rearmed so it starts when song time reaches that point again. The wall-clock
+            // reference is reset, so the time spent seeking is not counted as elapsed.
             if (released == Key.LeftArrow || released == Key.RightArrow)
             {
                 m_fastForwardOrReverse = 0;
+                lastUpdateTicks = DateTime.Now.Ticks;
                 if (elapsedSongMillis > m_song.getSongLengthInMilliseconds())
                 {
                     quit();
@@ -396,7 +403,7 @@ namespace Tabotron.gui
             // reference is reset, so the paused time is not counted as elapsed.
             if (m_paused == false)
             {
-                if (sound != null && elapsedMp3Millis > mp3Delay)
+                if (sound != null && elapsedMp3Millis > 0)
                 {
                     sound.Resume();
                 }
@@ -514,8 +521,10 @@ namespace Tabotron.gui
                     lastUpdateTicks = newTicks;
                 }
                 // DateTime ticks are 100 ns units, so dividing by 10000 gives ms. At speed 0.5,
-                // 20000 ticks (2 ms) add 1 ms.
-                elapsedSongMillis += (long)((newTicks - lastUpdateTicks) * speed) / 10000;
+                // 20000 ticks (2 ms) add 1 ms; what is left of a ms counts in the next frame.
+                long songTicks = (long)((newTicks - lastUpdateTicks) * speed) + songTicksRemainder;
+                elapsedSongMillis += songTicks / 10000;
+                songTicksRemainder = songTicks % 10000;
                 lastUpdateTicks = newTicks;
                 // When song time reaches m_mp3Begin, the MP3 starts once. After that its position
                 // takes over as the time source.
@@ -566,6 +575,7 @@ namespace Tabotron.gui
                 this.IsDeviceLost = true;
 
             directXFont.Dispose();
+            font.Dispose();
         }
 
         private void ReleaseDevice()

@@ -47,54 +47,60 @@ namespace Tabotron.gui
             if (fileName.EndsWith("tot"))
             {
                 StreamReader reader = new StreamReader(fileName);
-                while (!reader.EndOfStream)
+                try
                 {
-                    string line = reader.ReadLine();
-                    // Splitting on every '=' means a value that contains '=' is cut off at that
-                    // point.
-                    string[] parts = line.Split(new char[] { '=' });
+                    while (!reader.EndOfStream)
+                    {
+                        string line = reader.ReadLine();
+                        // Splitting on every '=' means a value that contains '=' is cut off at that
+                        // point.
+                        string[] parts = line.Split(new char[] { '=' });
 
 
-                    if (parts[0].Equals("tab_file"))
-                    {
-                        string thefile;
-                        if (File.Exists(parts[1]))
+                        if (parts[0].Equals("tab_file"))
                         {
-                            thefile = parts[1];
+                            string thefile;
+                            if (File.Exists(parts[1]))
+                            {
+                                thefile = parts[1];
+                            }
+                            else
+                            {
+                                thefile = Directory.GetParent(fileName) + "\\" + parts[1];
+                            }
+                            m_song = new SongFactory().readFile(thefile);
                         }
-                        else
+                        else if (parts[0].Equals("mp3"))
                         {
-                            thefile = Directory.GetParent(fileName) + "\\" + parts[1];
+                            if (File.Exists(parts[1]))
+                            {
+                                m_mp3File = parts[1];
+                            }
+                            else
+                            {
+                                m_mp3File = Directory.GetParent(fileName) + "\\" + parts[1];
+                            }
+                            if (!System.IO.File.Exists(m_mp3File))
+                            {
+                                // A missing MP3 fails the whole load, rather than the song quietly
+                                // running without audio.
+                                throw new Exception("MP3 file specified in TOT file not found");
+                            }
                         }
-                        m_song = new SongFactory().readFile(thefile);
-                    }
-                    else if (parts[0].Equals("mp3"))
-                    {
-                        if (File.Exists(parts[1]))
+                        else if (parts[0].Equals("lead_in_milliseconds"))
                         {
-                            m_mp3File = parts[1];
+                            m_mp3LeadIn = int.Parse(parts[1]);
                         }
-                        else
+                        else if (parts[0].Equals("speed_adjust"))
                         {
-                            m_mp3File = Directory.GetParent(fileName) + "\\" + parts[1];
+                            m_speed = float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                         }
-                        if (!System.IO.File.Exists(m_mp3File))
-                        {
-                            // A missing MP3 fails the whole load, rather than the song quietly
-                            // running without audio.
-                            throw new Exception("MP3 file specified in TOT file not found");
-                        }
-                    }
-                    else if (parts[0].Equals("lead_in_milliseconds"))
-                    {
-                        m_mp3LeadIn = int.Parse(parts[1]);
-                    }
-                    else if (parts[0].Equals("speed_adjust"))
-                    {
-                        m_speed = float.Parse(parts[1]);
                     }
                 }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
             }
             else
             {

@@ -200,9 +200,15 @@ namespace SlimDX.Direct3D9
             Image = image;
         }
 
+        /// <summary>
+        /// Reads the whole image, so the caller may close its stream.
+        /// </summary>
         public static Texture FromStream(Device device, Stream stream)
         {
-            return new Texture(new Bitmap(stream));
+            using (Bitmap image = new Bitmap(stream))
+            {
+                return new Texture(new Bitmap(image));
+            }
         }
 
         public Surface GetSurfaceLevel(int level)
@@ -259,7 +265,8 @@ namespace SlimDX.Direct3D9
     }
 
     /// <summary>
-    /// Writes text with a System.Drawing font into the device's current render target.
+    /// Writes text with a System.Drawing font into the device's current render target; disposing
+    /// it leaves the font to its owner.
     /// </summary>
     public class Font : IDisposable
     {
@@ -283,7 +290,6 @@ namespace SlimDX.Direct3D9
 
         public void Dispose()
         {
-            m_font.Dispose();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using SlimDX;
 using SlimDX.Direct3D9;
+using SlimDX.DirectInput;
 using Tabotron.Composition;
 using Tabotron.gui;
 using Tabotron.gui.Properties;
@@ -104,6 +106,8 @@ namespace Tabotron.Tests
             // the first beat of a measure brighter than the others
             Assert.Contains(colours, c => c.Red == 1 && c.Green == 0);
             Assert.Contains(colours, c => c.Red == 0.5f && c.Green == 0);
+            // every note has passed the now bar
+            Assert.False(((List<AbstractInstrumentDisplay>)field(phase, "fbList"))[0].hasMoreNotes());
         }
 
         private static void key(Control window, string handler, Keys key)
@@ -132,6 +136,32 @@ namespace Tabotron.Tests
             Assert.Equal("H", Settings.Default.ScreenOrientation);
         }
 
+        [Fact]
+        public void songTimeKeepsToTheClockThroughShortFramesAndASeek()
+        {
+            Song song = songOf(60000, new FrettedNote(1, 5, false, false));
+            SongPhase phase = new SongPhase(song.Instruments.ToArray(), 1, song, true);
+            // frames shorter than a millisecond still add up
+            phase.Update();
+            DateTime start = DateTime.Now;
+            while ((DateTime.Now - start).TotalMilliseconds < 200)
+            {
+                phase.Update();
+            }
+            long before = (long)field(phase, "elapsedSongMillis");
+            Assert.InRange(before, -3810, -3790);
+            // a held Left moves 500 ms a frame, and the time it was held is not added on release
+            MethodInfo keyPressed = typeof(SongPhase).GetMethod("keyPressed", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo keyReleased = typeof(SongPhase).GetMethod("keyReleased", BindingFlags.NonPublic | BindingFlags.Instance);
+            keyPressed.Invoke(phase, new object[] { Key.LeftArrow });
+            phase.Update();
+            Thread.Sleep(1000);
+            keyReleased.Invoke(phase, new object[] { Key.LeftArrow });
+            phase.Update();
+            Assert.InRange((long)field(phase, "elapsedSongMillis") - before, -510, -490);
+            phase.Dispose();
+        }
+
         private static SongPhase sessionOf(string tot)
         {
             // as SongSetup.runGame starts it, with the first and last instruments checked
@@ -144,7 +174,7 @@ namespace Tabotron.Tests
         private static string totFor(int leadInMillis)
         {
             string tot = newFolder() + "song.tot";
-            File.WriteAllText(tot, "tab_file=" + Samples + "made/made_song.gp5\nmp3=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eight_seconds.mp3") + "\nlead_in_milliseconds=" + leadInMillis + "\nspeed_adjust=2\n");
+            File.WriteAllText(tot, "tab_file=" + Samples + "made/made_song.gp5\nmp3=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eight_seconds.mp3") + "\nlead_in_milliseconds=" + leadInMillis + "\nspeed_adjust=2.0\n");
             return tot;
         }
 
@@ -152,6 +182,17 @@ namespace Tabotron.Tests
         public void anMp3FromATotDrivesSongTimeToTheEnd()
         {
             SongPhase phase = sessionOf(totFor(1000));
+            // a pause and resume before the MP3 has played as long as its lead-in
+            new Thread(() =>
+            {
+                while ((long)field(phase, "elapsedMp3Millis") == 0) Thread.Sleep(10);
+                key(phase.Window, "OnKeyDown", Keys.Space);
+                key(phase.Window, "OnKeyUp", Keys.Space);
+                key(phase.Window, "OnKeyDown", Keys.Space);
+                key(phase.Window, "OnKeyUp", Keys.Space);
+                Thread.Sleep(20000);
+                if (!phase.Window.IsDisposed) key(phase.Window, "OnKeyDown", Keys.Escape);
+            }) { IsBackground = true }.Start();
             phase.Run();
             long mp3Millis = (long)field(phase, "elapsedMp3Millis");
             Assert.True(mp3Millis > 0);
@@ -162,8 +203,13 @@ namespace Tabotron.Tests
         [Fact]
         public void aLeadInLongerThanFourSecondsStartsSongTimeAtTheMp3sStart()
         {
+            // read where a comma is the decimal separator
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             SongPhase phase = sessionOf(totFor(6000));
+            Thread.CurrentThread.CurrentCulture = culture;
             Assert.Equal(-6000L, (long)field(phase, "elapsedSongMillis"));
+            Assert.Equal(2f, (float)field(phase, "speed"));
             phase.Dispose();
         }
     }
