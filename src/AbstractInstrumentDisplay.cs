@@ -46,7 +46,7 @@ namespace Tabotron.gui
             this.m_song = song;
             this.fretTextures = tex;
             // Centres the boards on X. With 3 shown, indices 0, 1, 2 shift by 70, 0, -70.
-            this.m_fretboardXOffset = Matrix.Translation((-(instrumentIndex - (shownInstruments - 1) / ((float)2))) * AbstractInstrumentDisplay.displayWidth, 0, 0);
+            this.m_fretboardXOffset = Matrix.Translation((-(instrumentIndex - (shownInstruments - 1) / 2f)) * AbstractInstrumentDisplay.displayWidth, 0, 0);
         }
 
 

@@ -51,7 +51,7 @@ namespace Tabotron.gui
             }
             // This puts the strings around x = 0. For 6 strings at 9.5 spacing, the offset is
             // -23.75.
-            string1Offset = -((inst.Strings - 1) / 2f) * stringSpacing; ;
+            string1Offset = -((inst.Strings - 1) / 2f) * stringSpacing;
             nowBarScale *= Matrix.Translation(0, -12, 0);
         }
 

@@ -186,9 +186,7 @@ namespace Tabotron.gui
             DirectInput.Initialize();
             // Exclusive plus Foreground means keys are read only while the window has focus.
             SlimDX.DirectInput.CooperativeLevel coopLevel = SlimDX.DirectInput.CooperativeLevel.Exclusive;
-            {
-                coopLevel |= SlimDX.DirectInput.CooperativeLevel.Foreground;
-            }
+            coopLevel |= SlimDX.DirectInput.CooperativeLevel.Foreground;
             keyboard = new Device<KeyboardState>(SystemGuid.Keyboard);
             keyboard.SetCooperativeLevel(this.Window.Handle, coopLevel);
             keyboard.Properties.BufferSize = 8;
