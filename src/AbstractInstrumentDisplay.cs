@@ -56,12 +56,12 @@ namespace Tabotron.gui
         }
 
         /// <summary>
-        /// Linear time-to-depth mapping: 4000 ms ahead maps to farthestZ (-220), 0 ms to 0, and
-        /// -400 ms to +22. The 4*1000 must match millisecondsToShow.
+        /// Linear time-to-depth mapping: millisecondsToShow (4000 ms) ahead maps to farthestZ
+        /// (-220), 0 ms to 0, and -400 ms to +22.
         /// </summary>
         public float getZforMillis(long millis)
         {
-            return (AbstractInstrumentDisplay.farthestZ / (4 * 1000))*millis;
+            return (AbstractInstrumentDisplay.farthestZ / AbstractInstrumentDisplay.millisecondsToShow)*millis;
         }
 
         public virtual void setHorizontalView(bool horizontalView)

@@ -133,8 +133,7 @@ namespace Tabotron.gui
         private void devicePrepare()
         {
             Device.SetRenderState(RenderState.Ambient, Color.White.ToArgb());
-            Matrix proj = Matrix.PerspectiveFovLH(AbstractInstrumentDisplay.ConvertDegreesToRadians(45), 1.0f, 1, 10000);
-            Device.SetTransform(TransformState.Projection, proj);
+            Device.SetTransform(TransformState.Projection, projectionMatrix);
             setHorizontalView(horizontal);
         }
 
