@@ -129,18 +129,18 @@ namespace Tabotron.gui
             {
                 theInstruments[i] = m_song.Instruments[m_instrumentIndices[i]];
             }
-            SongPhase inst;
+            SongPhase songPhase;
             // Without an MP3 the speed starts at 1. The speed_adjust value applies only together
             // with the MP3.
             if (m_mp3File == null)
             {
-                inst = new SongPhase(theInstruments, 1, m_song, !chkFullscreen.Checked);
+                songPhase = new SongPhase(theInstruments, 1, m_song, !chkFullscreen.Checked);
             }
             else
             {
-                inst = new SongPhase(theInstruments, m_speed, m_song, m_mp3File, m_mp3LeadIn, !chkFullscreen.Checked);
+                songPhase = new SongPhase(theInstruments, m_speed, m_song, m_mp3File, m_mp3LeadIn, !chkFullscreen.Checked);
             }
-            inst.Run();
+            songPhase.Run();
         }
 
         private void btnBack_Click(object sender, EventArgs e)
